@@ -23,14 +23,14 @@ namespace Galvaza.Shared.Services.DataStore
             var name = key?.ToString() ?? DataStoreServiceExtensions.DefaultStore;
             _prefix = $"{name}:";
             // The TimeOut is registered under the same name as this store; when none is registered
-            // the null-forgiving dereference throws here at construction.
+            // unboxing the missing service throws here at construction.
             var timeOut = sp.GetKeyedService<TimeOut>(name);
             // An entry lives at most seven days, and is dropped earlier once it goes unread for
             // the sliding timeout (five minutes when the TimeOut holds no value).
             _cacheOptions = new DistributedCacheEntryOptions
             {
                 AbsoluteExpirationRelativeToNow = DefaultTimeLifeSpan,
-                SlidingExpiration = timeOut!.Value,
+                SlidingExpiration = timeOut.Value,
             };
         }
 
