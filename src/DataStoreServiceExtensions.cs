@@ -25,10 +25,10 @@ namespace Galvaza.Shared.Services.DataStore
             string? name = null)
         {
             // Null, empty and whitespace names all map to the default store.
-            string storeName = string.IsNullOrWhiteSpace(name) ? DataStoreServiceExtensions.DefaultStore : name;
+            string storeName = string.IsNullOrWhiteSpace(name) ? DefaultStore : name;
 
-            // These options configure the one shared MemoryDistributedCache, so the last
-            // registration's settings apply to every store.
+            // These options configure the one shared MemoryDistributedCache; every registration's
+            // action runs in turn, so a later one overrides what an earlier one set, for every store.
             services.Configure(configureOptions);
 
             // TryAdd keeps the first cache registered, so all named stores share it.
@@ -45,7 +45,7 @@ namespace Galvaza.Shared.Services.DataStore
             if (name == null)
             {
                 services.TryAddSingleton<IDataStoreService>(sp =>
-                    sp.GetRequiredKeyedService<IDataStoreService>(DataStoreServiceExtensions.DefaultStore));
+                    sp.GetRequiredKeyedService<IDataStoreService>(DefaultStore));
             }
 
             return services;
