@@ -111,22 +111,22 @@ namespace Galvaza.Shared.Services.DataStore
                 : throw CreateMissingKeyException(key);
         }
 
-        public Task<DataToken> PushObjectAsync<T>(T value, System.Text.Json.JsonSerializerOptions? options = null, CancellationToken ct = default)
+        public Task<DataToken> PushObjectAsync<T>(T value, JsonSerializerOptions? options = null, CancellationToken ct = default)
             => PushAsync(Serialize(value, options), ct);
 
-        public DataToken PushObject<T>(T value, System.Text.Json.JsonSerializerOptions? options = null)
+        public DataToken PushObject<T>(T value, JsonSerializerOptions? options = null)
             => Push(Serialize(value, options));
 
-        public async Task<T> PullObjectAsync<T>(DataToken key, System.Text.Json.JsonSerializerOptions? options = null, CancellationToken ct = default)
+        public async Task<T> PullObjectAsync<T>(DataToken key, JsonSerializerOptions? options = null, CancellationToken ct = default)
             => Deserialize<T>(await PullAsync(key, ct), options, key);
 
-        public T PullObject<T>(DataToken key, System.Text.Json.JsonSerializerOptions? options = null)
+        public T PullObject<T>(DataToken key, JsonSerializerOptions? options = null)
             => Deserialize<T>(Pull(key), options, key);
 
-        public async Task<T> PeekObjectAsync<T>(DataToken key, System.Text.Json.JsonSerializerOptions? options = null, CancellationToken ct = default)
+        public async Task<T> PeekObjectAsync<T>(DataToken key, JsonSerializerOptions? options = null, CancellationToken ct = default)
             => Deserialize<T>(await PeekAsync(key, ct), options, key);
 
-        public T PeekObject<T>(DataToken key, System.Text.Json.JsonSerializerOptions? options = null)
+        public T PeekObject<T>(DataToken key, JsonSerializerOptions? options = null)
             => Deserialize<T>(Peek(key), options, key);
 
         /// <summary>
@@ -134,22 +134,22 @@ namespace Galvaza.Shared.Services.DataStore
         /// </summary>
         private string GetCacheKey(DataToken key) => _prefix + (string)key;
 
-        private static string Serialize<T>(T value, System.Text.Json.JsonSerializerOptions? options)
+        private static string Serialize<T>(T value, JsonSerializerOptions? options)
         {
             ArgumentNullException.ThrowIfNull(value);
-            return System.Text.Json.JsonSerializer.Serialize(value, options);
+            return JsonSerializer.Serialize(value, options);
         }
 
-        private static T Deserialize<T>(string payload, System.Text.Json.JsonSerializerOptions? options, DataToken key)
+        private static T Deserialize<T>(string payload, JsonSerializerOptions? options, DataToken key)
         {
             try
             {
                 // A JSON literal null deserializes to null; it is reported the same way as
                 // malformed JSON.
-                return System.Text.Json.JsonSerializer.Deserialize<T>(payload, options)
+                return JsonSerializer.Deserialize<T>(payload, options)
                     ?? throw new InvalidOperationException($"The data stored under key '{key}' could not be deserialized to {typeof(T).FullName}.");
             }
-            catch (System.Text.Json.JsonException ex)
+            catch (JsonException ex)
             {
                 // JsonException is wrapped so callers see one exception type that names the token
                 // and target type.
