@@ -132,7 +132,7 @@ namespace Galvaza.Shared.Services.DataStore
         /// <summary>
         /// Example: store "Default" and token "ab12" give cache key "Default:ab12".
         /// </summary>
-        private string GetCacheKey(DataToken key) => _prefix + (string)key;
+        private string GetCacheKey(DataToken key) => _prefix + key;
 
         private static string Serialize<T>(T value, JsonSerializerOptions? options)
         {
