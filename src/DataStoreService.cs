@@ -15,7 +15,7 @@ namespace Galvaza.Shared.Services.DataStore
         private readonly IDistributedCache _cache;
         private readonly DistributedCacheEntryOptions _cacheOptions;
         private readonly string _prefix;
-        private static readonly TimeSpan DefaultTimeLifeSpan = TimeSpan.FromDays(7);
+        private static readonly TimeSpan MaximumLifetime = TimeSpan.FromDays(7);
 
         public DataStoreService(IDistributedCache cache, [ServiceKey] object? key, IServiceProvider sp)
         {
@@ -29,7 +29,7 @@ namespace Galvaza.Shared.Services.DataStore
             // the sliding timeout (five minutes when the TimeOut holds no value).
             _cacheOptions = new DistributedCacheEntryOptions
             {
-                AbsoluteExpirationRelativeToNow = DefaultTimeLifeSpan,
+                AbsoluteExpirationRelativeToNow = MaximumLifetime,
                 SlidingExpiration = timeOut.Value,
             };
         }
